@@ -87,6 +87,7 @@ namespace LORVONO.eBank.OnlineFormProduct.P7MViewer
                                     string info = $"{dir}{fileName}_{i}.txt";
                                     File.WriteAllText(info, output);
                                     cmd.WaitForExit();
+                                    cmd.Dispose();
                                     i++;
                                 }
                             }
@@ -107,6 +108,7 @@ namespace LORVONO.eBank.OnlineFormProduct.P7MViewer
                                 string info = $"{dir + fileName}.txt";
                                 File.WriteAllText(info, output);
                                 cmd.WaitForExit();
+                                cmd.Dispose();
                             }
                         }
                         else if (item.Contains("xml"))

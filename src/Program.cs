@@ -118,21 +118,21 @@ namespace LORVONO.eBank.OnlineFormProduct.P7MViewer
                             xml.RemoveAt(0); // get rid of the head;
                             var base64 = string.Join(string.Empty, xml.ToArray());
 
-                            byte[] data1 = Convert.FromBase64String(base64);
-                            string decodedString1 = Encoding.UTF8.GetString(data1);
-                            if (decodedString1.EndsWith("\0"))
+                            byte[] data = Convert.FromBase64String(base64);
+                            string decodedString = Encoding.UTF8.GetString(data);
+                            if (decodedString.EndsWith("\0"))
                             {
-                                decodedString1 = decodedString1.Remove(decodedString1.Count() - 1);
+                                decodedString = decodedString.Remove(decodedString.Count() - 1);
                             }
 
-                            signers.Add(decodedString1);
+                            signers.Add(decodedString);
                         }
                         else
                         {
                             // extract content of the document and add it to the docs
-                            byte[] data1 = Convert.FromBase64String(item);
-                            string decodedString1 = Encoding.UTF8.GetString(data1);
-                            docs.Add(decodedString1);
+                            byte[] data = Convert.FromBase64String(item);
+                            string decodedString = Encoding.UTF8.GetString(data);
+                            docs.Add(decodedString);
                         }
                     }
 

@@ -147,10 +147,9 @@ namespace LORVONO.eBank.OnlineFormProduct.P7MViewer
 
                     for (int i = 0; i < docs.Count; i++)
                     {
-                        string str = "<div>" + docSigners + "</div><div style='top:50px;'>" + docs.ElementAt(i) + "</div>";
-                        byte[] bytes = Encoding.UTF8.GetBytes(str);
-                        string str1 = dir + "\\Document_" + i + ".html";
-                        File.WriteAllBytes(str1, bytes);
+                        string html = "<div>" + docSigners + "</div><div style='top:50px;'>" + docs.ElementAt(i) + "</div>";
+                        byte[] bytes = Encoding.UTF8.GetBytes(html);
+                        File.WriteAllBytes(dir + "\\Document_" + i + ".html", bytes);
                     }
                 }
                 else

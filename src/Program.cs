@@ -23,10 +23,10 @@ namespace LORVONO.eBank.OnlineFormProduct.P7MViewer
                 Debugger.Break();
             }
 
-            ShowHelp();
+            CreateFiles();
         }
 
-        static void ShowHelp()
+        static void CreateFiles()
         {
             string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
